@@ -307,7 +307,7 @@ namespace PasswordClipper
         {
             foreach (string item in haystack)
             {
-                if (needle == item) return true;
+                if (String.Equals(needle, item, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
@@ -380,7 +380,7 @@ namespace PasswordClipper
             
             // Returns the name actually in effect, so on any failure the caller gets the old name
             // back.
-            if (old_name == name)
+            if (String.Equals(old_name, name, StringComparison.OrdinalIgnoreCase))
             {
                 return old_name;
             }
