@@ -1,5 +1,4 @@
 using System;
-using PasswordClipper;
 
 namespace PasswordClipper.Example
 {

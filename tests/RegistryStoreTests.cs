@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Microsoft.Win32;
-using PasswordClipper;
 using Xunit;
 
 namespace PasswordClipper.Tests
