@@ -180,8 +180,8 @@ namespace PasswordClipper
         {
             get
             {
-                // Read returns null when decryption throws, so an unreadable value is treated as a
-                // new entry filled with the encryptor's field defaults.
+                // Read returns null when decryption throws, so an unreadable value reads as the
+                // encryptor's field defaults; the node refuses to write over it.
                 object[] data = m_node.Read(m_name);
                 if (data == null)
                 {
@@ -224,12 +224,25 @@ namespace PasswordClipper
 
         public void Write(string name, object[] data)
         {
-            Registry.CurrentUser.OpenSubKey(m_key, true).SetValue(name, m_head.Encryptor.Encrypt(data));
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(m_key, true))
+            {
+                // A stored value that does not decrypt was read as the defaults; it is kept rather
+                // than replaced by them.
+                if (key.GetValue(name) != null && this.Read(name) == null)
+                {
+                    throw new InvalidOperationException("Entry " + name + " cannot be decrypted and is not overwritten.");
+                }
+                key.SetValue(name, m_head.Encryptor.Encrypt(data));
+            }
         }
 
         public Object[] Read(string name)
         {
-            byte[] data = (byte[])Registry.CurrentUser.OpenSubKey(m_key).GetValue(name);
+            byte[] data;
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(m_key))
+            {
+                data = (byte[])key.GetValue(name);
+            }
             try
             {
                 return m_head.Encryptor.Decrypt(data);
@@ -363,7 +376,10 @@ namespace PasswordClipper
             
             foreach (String name in from.GetSubKeyNames())
             {
-                this.CopyRegistryKey(from.OpenSubKey(name), to.CreateSubKey(name));
+                using (RegistryKey fromsub = from.OpenSubKey(name), tosub = to.CreateSubKey(name))
+                {
+                    this.CopyRegistryKey(fromsub, tosub);
+                }
             }
         }
 
@@ -518,8 +534,11 @@ namespace PasswordClipper
                 RegistryKey basekey = Registry.CurrentUser.OpenSubKey("", true);
                 foreach(string subkey in keys)
                 {
+                    RegistryKey parent = basekey;
                     basekey = basekey.CreateSubKey(subkey);
+                    parent.Close();
                 }
+                basekey.Close();
             }
 
             m_rootnode = new RegistryStoreNode(this, key, ours);

@@ -92,6 +92,8 @@ namespace PasswordClipper.Tests
                 Assert.Equal(new[] { "", "", "", "" },
                     new[] { missing.System, missing.User, missing.GetPassword(), missing.Comment });
             }
+            Assert.Throws<InvalidOperationException>(() => root.Item("2").Comment = "edited");
+            Assert.Equal(new byte[] { 1, 2, 3 }, Registry.CurrentUser.OpenSubKey(m_key).GetValue("2"));
         }
 
         [Fact]
