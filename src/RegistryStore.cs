@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -435,11 +434,11 @@ namespace PasswordClipper
         /// Lists only the integer-named values, so other values stored in the key are ignored; for
         /// nodes not marked as ours the list is always empty.
         /// </summary>
-        public System.Collections.ArrayList Data
+        public ArrayList Data
         {
             get
             {
-                System.Collections.ArrayList stuff = new System.Collections.ArrayList();
+                ArrayList items = new ArrayList();
 
                 String[] names = Registry.CurrentUser.OpenSubKey(m_key).GetValueNames();
 
@@ -449,8 +448,8 @@ namespace PasswordClipper
                     {
                         try
                         {
-                            System.Convert.ToInt32(name);
-                            stuff.Add(this.Item(name));
+                            Convert.ToInt32(name);
+                            items.Add(this.Item(name));
                         }
                         catch (FormatException)
                         {
@@ -461,7 +460,7 @@ namespace PasswordClipper
                     }
                 }
 
-                return stuff;
+                return items;
             }
         }
 
